@@ -330,10 +330,13 @@ namespace ChangeForMb
 			}
 
 			// wordLen counts characters after the code, and twice that many bytes are copied, one
-			// two-byte encoding per character.
+			// two-byte encoding per character; a line with another byte count, or with more
+			// characters than the count's four bits hold, is an error.
 			int wordLen = p_ReadLines.Length - 4;
 
 			byte[] b = System.Text.Encoding.Default.GetBytes(p_ReadLines);
+			if (b.Length != wordLen * 2 + 4 || wordLen > 15)
+				return null;
 			byte[] bb = new byte[wordLen * 2 + 3];
 			byte[] tmp = new byte[4];
 			byte[] t = new byte[3];

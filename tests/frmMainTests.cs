@@ -113,7 +113,7 @@ public class frmMainTests : IDisposable
 	[Fact]
 	public void TextToMbWritesHeaderAndEntriesAndSkipsBadLines()
 	{
-		File.WriteAllText(PathOf("a.txt"), "测试版1.00\r\nab  中文\r\nAb  错误\r\nz;/y一二三四五六七八\r\n", Gbk);
+		File.WriteAllText(PathOf("a.txt"), "测试版1.00\r\nab  中文\r\nAb  错误\r\nab  a中\r\nz;/y一二三四五六七八\r\nab  一二三四五六七八九十一二三四五六\r\n", Gbk);
 		Convert(PathOf("a.txt"), PathOf("a.mb"));
 
 		Assert.Equal(Mb, File.ReadAllBytes(PathOf("a.mb")));
