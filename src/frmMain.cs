@@ -259,8 +259,8 @@ namespace ChangeForMb
 			String tmp = sr.ReadLine();
 
 			// A first line of exactly five characters is read as an entry, and the default version
-			// is used instead.
-			if (tmp.Length != 5)	// it must be code version;
+			// is used instead, as it is for an empty file.
+			if (tmp != null && tmp.Length != 5)	// it must be code version;
 			{
 				PCODEVER = tmp;
 				tmp = sr.ReadLine();
@@ -271,13 +271,14 @@ namespace ChangeForMb
 				PCODEVER = "软件版5.20";
 			}
 			
-			Stream s = File.Create(txtNew.Text);
 			byte[] bytes = System.Text.Encoding.Default.GetBytes(PCODEVER);
 
 			// The version header must encode to exactly ten bytes, stored bit-inverted.
 			if (bytes.Length != 10)
 			{
 				MessageBox.Show("版本号不正确！");
+				sr.Close();
+				return;
 			}
 			else
 			{
@@ -285,12 +286,13 @@ namespace ChangeForMb
 				{
 					bytes[i] = (byte)~bytes[i];
 				}
-
-				s.Write(bytes, 0, 10);
 			}
 
+			Stream s = File.Create(txtNew.Text);
+			s.Write(bytes, 0, 10);
+
 			ArrayList arErrorLines = new ArrayList();
-			do
+			while (tmp != null)
 			{
 				bytes = this.GetChangedInfo(tmp);
 
@@ -301,7 +303,7 @@ namespace ChangeForMb
 
 				tmp = sr.ReadLine();
 				n++;
-			}while (tmp != null);
+			}
 
 			s.Flush();
 			s.Close();

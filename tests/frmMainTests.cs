@@ -132,6 +132,23 @@ public class frmMainTests : IDisposable
 	}
 
 	[Fact]
+	public void TextToMbTakesAFileWithoutEntriesAndRefusesABadVersion()
+	{
+		File.WriteAllText(PathOf("a.txt"), "测试版1.00\r\n", Gbk);
+		Convert(PathOf("a.txt"), PathOf("a.mb"));
+		Assert.Equal(Mb.Take(10), File.ReadAllBytes(PathOf("a.mb")));
+
+		File.WriteAllText(PathOf("b.txt"), "");
+		Convert(PathOf("b.txt"), PathOf("b.mb"));
+		Assert.Equal(10, File.ReadAllBytes(PathOf("b.mb")).Length);
+
+		File.WriteAllText(PathOf("c.txt"), "版本1\r\nab  中文\r\n", Gbk);
+		Convert(PathOf("c.txt"), PathOf("c.mb"));
+		Assert.False(File.Exists(PathOf("c.mb")));
+		Assert.Equal(3, boxes);
+	}
+
+	[Fact]
 	public void MbToTextGivesTheTextBack()
 	{
 		File.WriteAllBytes(PathOf("a.mb"), Mb);
