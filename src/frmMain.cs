@@ -429,22 +429,20 @@ namespace ChangeForMb
 				b[3] = (byte)(t[2] & 7);
 				b[3] |= (byte)((t[1] & 3) << 3);
 				wordlen = t[0] & 7;
-				wordlen |= (byte)((t[1] & 4) << 1);
+				wordlen |= (t[1] & 4) << 1;
 				// The header stores characters, and each one takes two bytes.
 				wordlen *= 2;
 				for (int i = 0; i < 4; i++)
 				{
-					int j = b[i];
-
-					if (j == 0)
+					if (b[i] == 0)
 					{
 						b[i] = 32;
 					}
-					else if (j == 2)
+					else if (b[i] == 2)
 					{
 						b[i] = (byte)'/';
 					}
-					else if (j == 3)
+					else if (b[i] == 3)
 					{
 						b[i] = (byte)';';
 					}
