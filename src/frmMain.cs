@@ -318,25 +318,25 @@ namespace ChangeForMb
 			MessageBox.Show(msg);
 		}
 
-		private byte[] GetChangedInfo(string p_ReadLines)
+		private byte[] GetChangedInfo(string p_ReadLine)
 		{
 			// The first four characters are the code, padded with spaces.
-			if (p_ReadLines.Length < 5)	// It must be error if p_ReadLines.length < 5;
+			if (p_ReadLine.Length < 5)	// It must be error if p_ReadLine.length < 5;
 				return null;
 
 			for (int i = 0; i < 4; i++)
 			{
 				// Each code character must be a space, ';', '/' or 'a' to 'z'.
-				if (" ;/abcdefghijklmnopqrstuvwxyz".IndexOf(p_ReadLines[i]) < 0)
+				if (" ;/abcdefghijklmnopqrstuvwxyz".IndexOf(p_ReadLine[i]) < 0)
 					return null;
 			}
 
 			// wordLen counts characters after the code, and twice that many bytes are copied, one
 			// two-byte encoding per character; a line with another byte count, or with more
 			// characters than the count's four bits hold, is an error.
-			int wordLen = p_ReadLines.Length - 4;
+			int wordLen = p_ReadLine.Length - 4;
 
-			byte[] b = System.Text.Encoding.Default.GetBytes(p_ReadLines);
+			byte[] b = System.Text.Encoding.Default.GetBytes(p_ReadLine);
 			if (b.Length != wordLen * 2 + 4 || wordLen > 15)
 				return null;
 			byte[] bb = new byte[wordLen * 2 + 3];
